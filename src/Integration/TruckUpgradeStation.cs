@@ -216,7 +216,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
             {
                 var primary = elementMaterials ? WeaponUpgradeStation.Upgrades.UpgradeType.Fire
                     : WeaponUpgradeStation.Upgrades.UpgradeType.BatteryCapacity;
-                var secondary = elementMaterials ? WeaponUpgradeStation.Upgrades.UpgradeType.Lightning
+                var secondary = elementMaterials ? WeaponUpgradeStation.Upgrades.UpgradeType.Electric
                     : WeaponUpgradeStation.Upgrades.UpgradeType.BatteryConsumptionImmunity;
                 for (var slot = 0; slot < 4; slot++)
                 {

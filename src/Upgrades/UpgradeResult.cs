@@ -1,0 +1,11 @@
+namespace WeaponUpgradeStation.Upgrades;
+
+internal enum UpgradeResult
+{
+    Success,
+    Disabled,
+    IncompatibleWeapon,
+    MissingMaterial,
+    InvalidSlot,
+    MaximumReached
+}

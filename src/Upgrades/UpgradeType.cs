@@ -1,0 +1,11 @@
+namespace WeaponUpgradeStation.Upgrades;
+
+public enum UpgradeType
+{
+    Damage,
+    BatteryCapacity,
+    BatteryConsumptionImmunity,
+    Electric,
+    Fire,
+    LifeSteal
+}
