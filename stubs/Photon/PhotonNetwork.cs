@@ -97,6 +97,7 @@ public static class PhotonNetwork
             view.InstantiationData = data;
             view.ViewID = NextViewId();
         }
+        CurrentRoom?.CachedViewIds.Add(views[0].ViewID);
         go.SetActive(true);
         var info = new PhotonMessageInfo(LocalPlayer, ServerTimestamp, views[0]);
         foreach (var callback in go.GetComponents<Component>().OfType<IPunInstantiateMagicCallback>())
@@ -115,6 +116,7 @@ public static class PhotonNetwork
             Fail("Failed to 'network-remove' GameObject: client is neither owner nor MasterClient.");
         else
         {
+            CurrentRoom?.CachedViewIds.Remove(view.ViewID);
             foreach (var child in targetGo.GetComponentsInChildren<PhotonView>(true)) child.Unregister();
             PrefabPool.Destroy(targetGo);
         }

@@ -44,6 +44,8 @@ public class Room
     public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
     public int PlayerCount => Players.Count;
     public int MasterClientId { get; internal set; }
+    // Host API: the network objects whose instantiation the server keeps for players who join later, by view ID; PhotonNetwork.Destroy removes them.
+    public HashSet<int> CachedViewIds { get; } = new HashSet<int>();
 
     // Host API: another client joins this room.
     public Player AddPlayer(int actorNumber) => Add(new Player(actorNumber, false));
