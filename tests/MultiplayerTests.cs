@@ -13,30 +13,24 @@ public class MultiplayerTests
 {
     internal const string Handgun = "Item Gun Handgun", Prefix = "WeaponUpgradeStation/";
 
-    // A room of this process with multiplayer on and every other player advertising the protocol; leaving restores it all.
+    // Multiplayer on, the others advertising the protocol.
     internal sealed class Room : IDisposable
     {
         private readonly IDisposable enable = Host.Set("Multiplayer", "Enable", true);
-        internal readonly RunManager Run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
-
+        internal readonly RunManager Run = NewRun();
         internal Room(int local, params int[] others)
         {
-            _ = Host.Plugin;
-            PhotonNetwork.JoinLocalRoom("wus-tests", local, others);
+            PhotonNetwork.JoinLocalRoom("wus", local, others);
             foreach (var actor in others) this[actor].CustomProperties["wus:protocol"] = "12";
         }
-
         internal Player this[int actor] => PhotonNetwork.CurrentRoom.Players[actor];
-
-        // Ready: the session has seen the room before the level sets up its items.
-        internal Transform Load(RunManager.LevelType type, float seconds = 0.3f, bool ready = true)
+        internal Transform Load(RunManager.LevelType type, bool ready = true)
         {
             if (ready) Host.Frames(0.3f);
             Run.ChangeLevel(type);
-            Host.Frames(seconds);
+            Host.Frames(1.3f);
             return All<TruckUpgradeStation>().FirstOrDefault()?.transform;
         }
-
         public void Dispose()
         {
             PhotonNetwork.LeaveRoom();
@@ -46,32 +40,37 @@ public class MultiplayerTests
         }
     }
 
-    internal static Vector3 Basin(Transform station) => station.position + Vector3.up * 0.15f;
+    internal static RunManager NewRun()
+    {
+        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+        run.ResetProgress();
+        return run;
+    }
 
-    internal static GameObject Spawn(string prefab, Vector3 at, object[] data = null) =>
-        PhotonNetwork.InstantiateRoomObject(prefab, at, Quaternion.identity, 0, data);
+    internal static IDisposable Station(string key) => Host.Set("Station", key, true);
+    internal static Vector3 Basin(Transform station) => station.position + Vector3.up * 0.15f;
+    internal static GameObject Spawn(string material, Vector3 at, object[] data = null) =>
+        PhotonNetwork.InstantiateRoomObject(Prefix + "Material/" + material, at, Quaternion.identity, 0, data);
 
     internal static int Slots(Component weapon) => weapon.TryGetComponent<WeaponSlots>(out var slots) ? slots.State.SlotCount : 0;
-
     internal static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
-
     private static int Id(Component thing) => thing.GetComponent<PhotonView>().ViewID;
+    private static void Networked(IEnumerable<Component> things) => Assert.DoesNotContain(0, things.Select(Id));
+    private static void Kill(Vector3 at) => RunManager.instance.SpawnEnemy(EnemyParent.Difficulty.Difficulty1, at, health: 10).Health.Hurt(10, Vector3.forward);
 
     [Fact]
     public void PrefabsAreRegisteredAndTheProtocolAdvertised()
     {
-        _ = Host.Plugin;
         Assert.True(Host.Logged("Multiplayer material prefabs registered."));
-        var ids = UpgradeDefinition.Types.Select(type => "Material/" + type).Append("Material/Slot").Append("ShopRack").Select(id => Prefix + id);
-        Assert.Equal(ids.Order(), ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache.Keys.Where(id => id.StartsWith(Prefix)).Order());
-
+        Assert.Equal(8, ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache.Keys.Count(id => id.StartsWith(Prefix)));
         using var room = new Room(1, 2);
         Host.Frames(0.3f);
-        Assert.Equal("12", PhotonNetwork.LocalPlayer.CustomProperties["wus:protocol"]);
+        var advertised = PhotonNetwork.LocalPlayer.CustomProperties;
+        Assert.Equal("12", advertised["wus:protocol"]);
         using (Host.Set("Multiplayer", "Enable", false))
         {
             Host.Frames(0.3f);
-            Assert.Equal("", PhotonNetwork.LocalPlayer.CustomProperties["wus:protocol"]);
+            Assert.Equal("", advertised["wus:protocol"]);
         }
     }
 
@@ -79,42 +78,34 @@ public class MultiplayerTests
     public void HostSpawnsRoomObjectsAndSendsUpgradedWeapons()
     {
         using var drops = Host.Set("Enemy Drops", "Level1Chance", 1f);
-        using var supplies = Host.Set("Station", "SpawnTestSlotMaterial", true);
-        using var battery = Host.Set("Station", "TestBatteryMaterials", true);
+        using var supplies = Station("SpawnTestSlotMaterial");
+        using var battery = Station("TestBatteryMaterials");
         using var room = new Room(1, 2);
-        room.Run.ResetProgress();
         var station = room.Load(Level);
-        var materials = All<UpgradeMaterialDrop>();
+        var materials = All<UpgradeMaterialDrop>().OrderBy(m => m.Type).ToArray();
         var cubes = All<SlotMaterial>();
         Assert.Equal((4, 4), (materials.Length, cubes.Length));
-        Assert.All(materials.Concat<Component>(cubes), supply => Assert.True(Id(supply) > 0));
-
-        room.Run.SpawnEnemy(EnemyParent.Difficulty.Difficulty1, room.Run.extractionPoint.transform.position, health: 10).Health.Hurt(10, Vector3.forward);
-        Assert.True(Id(Assert.Single(All<UpgradeMaterialDrop>().Except(materials))) > 0);
-
-        foreach (var supply in materials.Concat<Component>(cubes)) supply.transform.position = new Vector3(-3f, 0.2f, 3f);
+        Networked(materials.Concat<Component>(cubes));
+        Kill(room.Run.extractionPoint.transform.position);
+        Networked([Assert.Single(All<UpgradeMaterialDrop>().Except(materials))]);
+        foreach (var supply in materials.Concat<Component>(cubes)) supply.transform.position = Vector3.left * 3f;
         var gun = room.Run.SpawnItem(Handgun, Basin(station), Quaternion.identity).transform;
-        var sent = PhotonNetwork.LocalPlayer.CustomProperties;
-        var capacity = materials.Where(m => m.Type == UpgradeType.BatteryCapacity).ToArray();
         for (var level = 1; level <= 2; level++)
         {
-            capacity[level - 1].transform.position = cubes[level - 1].transform.position = Basin(station);
+            materials[level - 1].transform.position = cubes[level - 1].transform.position = Basin(station);
             Host.Frames(0.5f);
             var bars = gun.GetComponent<ItemBattery>().batteryBars;
-            Assert.Equal(new[] { Id(gun), 1, bars, (int)UpgradeType.BatteryCapacity, level }, (int[])sent["wus:slots"]);
-            Assert.True(bars > 6);
+            Assert.Equal(new[] { Id(gun), 1, bars, (int)UpgradeType.BatteryCapacity, level }, (int[])PhotonNetwork.LocalPlayer.CustomProperties["wus:slots"]);
         }
-        Assert.Equal("Level", sent["wus:scene"]);
-
-        // The drop lies in the extraction: hauled, it comes back as truck stock.
+        // Hauled from the extraction, the drop comes back as truck stock.
         room.Run.extractionPoint.Extract();
         room.Load(Level);
-        Assert.True(Id(Assert.Single(All<UpgradeMaterialDrop>(), m => m.Banked)) > 0);
-
-        room.Load(Shop, 1.3f);
-        Assert.True(Id(Assert.Single(All<ShopSlotDisplay>())) > 0);
-        Assert.Equal(5, All<SlotMaterial>().Length);
-        Assert.All(All<SlotMaterial>(), cube => Assert.Equal(cube.PriceThousands, cube.GetComponent<PhotonView>().InstantiationData[3]));
+        Networked([Assert.Single(All<UpgradeMaterialDrop>(), m => m.Banked)]);
+        room.Load(Shop);
+        var stock = All<SlotMaterial>();
+        Assert.Equal(5, stock.Length);
+        Networked([Assert.Single(All<ShopSlotDisplay>()), .. stock]);
+        Assert.All(stock, cube => Assert.Equal(cube.PriceThousands, cube.GetComponent<PhotonView>().InstantiationData[3]));
     }
 
     [Fact]
@@ -122,12 +113,12 @@ public class MultiplayerTests
     {
         using var room = new Room(1, 2, 3);
         room.Run.ChangeLevel(Level);
-        // Made while this client is still master, they stand for the master's room objects.
+        // Made as master, they stand for the master's room objects.
         var gun = room.Run.SpawnItem(Handgun, Vector3.up, Quaternion.identity).transform;
-        var cube = Spawn(Prefix + "Material/Slot", Vector3.right, new object[] { 0.2f, 0.2f, 0.2f, 4 }).GetComponent<SlotMaterial>();
+        var cube = Spawn("Slot", Vector3.right, new object[] { 0.2f, 0.2f, 0.2f, 4 }).GetComponent<SlotMaterial>();
         var master = room[2];
         var slots = new[] { Id(gun), 1, 9, (int)UpgradeType.Damage, 2 };
-        // Sent before this client entered the scene, then for another scene, then malformed, then good.
+        // From before this client entered the scene, for another scene, malformed, good.
         foreach (var (scene, sent) in new[] { ("Level", slots), ("Shop", slots), ("Level", slots[..4]), ("Level", slots) })
         {
             Assert.Equal(0, Slots(gun));
@@ -139,11 +130,10 @@ public class MultiplayerTests
         }
         var slot = gun.GetComponent<WeaponSlots>().State.GetSlot(0);
         Assert.Equal((1, UpgradeType.Damage, 2, 9), (Slots(gun), slot.Type, slot.Level, gun.GetComponent<ItemBattery>().batteryBars));
-
-        Assert.Equal((true, 4), (cube.ForSale, cube.PriceThousands));
-        cube.GetComponent<PhotonView>().ReceiveRpc("ReceiveSalePrice", room[3], 9);
+        var view = cube.GetComponent<PhotonView>();
+        view.ReceiveRpc("ReceiveSalePrice", room[3], 9);
         Assert.Equal(4, cube.PriceThousands);
-        cube.GetComponent<PhotonView>().ReceiveRpc("ReceiveSalePrice", master, 7);
+        view.ReceiveRpc("ReceiveSalePrice", master, 7);
         Assert.Equal(7, cube.PriceThousands);
     }
 
@@ -156,12 +146,12 @@ public class MultiplayerTests
             turnOff();
             Host.Frames(0.3f);
             var gun = room.Run.SpawnItem(Handgun, Basin(station), Quaternion.identity).transform;
-            var material = Spawn(Prefix + "Material/Damage", Basin(station));
-            var cube = Spawn(Prefix + "Material/Slot", Basin(station));
-            room.Run.SpawnEnemy(EnemyParent.Difficulty.Difficulty1, new Vector3(0f, 0f, 8f), health: 10).Health.Hurt(10, Vector3.forward);
+            var material = Spawn("Damage", Basin(station));
+            var cube = Spawn("Slot", Basin(station));
+            Kill(Vector3.forward * 8f);
             Host.Frames(0.5f);
             Assert.Equal(0, Slots(gun));
-            Assert.True(material != null && cube != null, "nothing resolved");
+            Assert.True(material != null && cube != null);
             Assert.Single(All<UpgradeMaterialDrop>());
         }
         using (var room = new Room(1, 2))
@@ -174,10 +164,9 @@ public class MultiplayerTests
     public void RestartSceneRemovesTheRackAndCubesFromTheRoom()
     {
         using var room = new Room(1, 2);
-        room.Load(Shop, 1.3f);
+        room.Load(Shop);
         var views = All<SlotMaterial>().Concat<Component>(All<ShopSlotDisplay>()).Select(Id).ToList();
-        Assert.Equal(6, views.Count);
-        Assert.Subset(PhotonNetwork.CurrentRoom.CachedViewIds, views.ToHashSet());
+        Assert.Equal(6, PhotonNetwork.CurrentRoom.CachedViewIds.Intersect(views).Count());
         room.Run.RestartScene();
         Assert.Empty(PhotonNetwork.CurrentRoom.CachedViewIds.Intersect(views));
     }

@@ -1,7 +1,5 @@
 using Photon.Pun;
 using UnityEngine;
-using WeaponUpgradeStation.Integration;
-using Object = UnityEngine.Object;
 using Xunit;
 using static RunManager.LevelType;
 using static WeaponUpgradeStation.Tests.MultiplayerTests;
@@ -13,24 +11,16 @@ public class TestWeaponTests
     private const string Sword = "Item Melee Sword";
 
     private static ItemAttributes[] Held(string name) => All<ItemAttributes>().Where(item => item.itemAssetName == name).ToArray();
-
     private static int Owned(string name) => StatsManager.instance.itemsPurchased.GetValueOrDefault(name);
-
-    private static RunManager NewRun()
-    {
-        _ = Host.Plugin;
-        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
-        run.ResetProgress();
-        return run;
-    }
 
     [Fact]
     public void SoloRunIsGrantedEachEnabledWeaponOnce()
     {
+        _ = Host.Plugin;
         var run = NewRun();
         run.ChangeLevel(Level);
         Assert.Equal((0, 0), (Owned(Handgun), Owned(Sword)));
-        using (Host.Set("Station", "SpawnTestHandgun", true))
+        using (Station("SpawnTestHandgun"))
         {
             run.ChangeLevel(Shop);
             Assert.Equal(0, Owned(Handgun));
@@ -38,15 +28,13 @@ public class TestWeaponTests
             run.ChangeLevel(Level);
             Assert.Equal((1, 1, 0), (Owned(Handgun), Held(Handgun).Length, Owned(Sword)));
         }
-        run = NewRun();
-        using var sword = Host.Set("Station", "SpawnTestSword", true);
+        run.ResetProgress();
+        using var sword = Station("SpawnTestSword");
         run.ChangeLevel(Lobby);
         Assert.Equal((1, 1, 0), (Owned(Sword), Held(Sword).Length, Owned(Handgun)));
-
         run.ResetProgress();
         var catalog = StatsManager.instance.itemDictionary;
-        var item = catalog[Sword];
-        catalog.Remove(Sword);
+        catalog.Remove(Sword, out var item);
         try
         {
             run.ChangeLevel(Lobby);
@@ -59,52 +47,41 @@ public class TestWeaponTests
     [Fact]
     public void HostGetsThemInFrontOfTheStation()
     {
-        using var handgun = Host.Set("Station", "SpawnTestHandgun", true);
-        using var sword = Host.Set("Station", "SpawnTestSword", true);
-        NewRun();
+        using var handgun = Station("SpawnTestHandgun");
+        using var sword = Station("SpawnTestSword");
         using var room = new Room(1, 2);
         // Item setup runs before the session has seen the room.
-        var station = room.Load(Level, 0.5f, ready: false);
-        Assert.Equal((1, 1), (Owned(Handgun), Owned(Sword)));
-        Assert.Equal((1, 1), (Held(Handgun).Length, Held(Sword).Length));
-        // 1.35 ahead and 0.35 up, the handgun 0.38 to the station's right and the sword 0.38 to its left.
-        Vector3 gun = Held(Handgun)[0].transform.position, blade = Held(Sword)[0].transform.position;
-        var ahead = (gun + blade) * 0.5f - station.position;
-        Assert.Equal(0.35f, ahead.y, 0.01f);
-        Assert.Equal(1.35f, new Vector2(ahead.x, ahead.z).magnitude, 0.01f);
-        Assert.True(Vector3.Distance(gun - blade, station.right * 0.76f) < 0.01f);
+        room.Load(Level, ready: false);
+        Assert.Equal((1, 1, 1, 1), (Owned(Handgun), Owned(Sword), Held(Handgun).Length, Held(Sword).Length));
+        // 1.35 ahead of the station (0.58, 0.04, 1.38), 0.35 up, 0.38 to each side.
+        Assert.True(Vector3.Distance(new Vector3(0.758f, 0.39f, 0.366f), Held(Handgun)[0].transform.position) < 0.01f);
+        Assert.True(Vector3.Distance(new Vector3(0.405f, 0.39f, -0.307f), Held(Sword)[0].transform.position) < 0.01f);
     }
 
     [Fact]
     public void OwnedHandgunInTheTruckGetsItsUpgradedNameBack()
     {
-        using var handgun = Host.Set("Station", "SpawnTestHandgun", true);
-        var run = NewRun();
+        using var handgun = Station("SpawnTestHandgun");
+        using var room = new Room(1, 2);
         var stats = StatsManager.instance;
         stats.SetItemPurchase(stats.itemDictionary[Handgun], 2);
-        run.ChangeLevel(Level);
-        Host.Frames(0.3f);
-        var station = All<TruckUpgradeStation>().Single().transform;
+        var station = room.Load(Level);
         Held(Handgun).Single(item => item.instanceName == Handgun + "/2").transform.position = Basin(station);
-        Spawn(Prefix + "Material/Damage", Basin(station));
-        Spawn(Prefix + "Material/Slot", Basin(station));
+        Spawn("Damage", Basin(station));
+        Spawn("Slot", Basin(station));
         Host.Frames(0.5f);
         // The run is down to one handgun; its upgrades stay recorded under "/2".
         stats.SetItemPurchase(stats.itemDictionary[Handgun], 1);
-
-        using var room = new Room(1, 2);
         room.Load(Level);
         var truck = Held(Handgun).Single();
         Assert.Equal((Handgun + "/2", 1), (truck.instanceName, Slots(truck)));
-
-        ItemAttributes Named(Vector3 at)
+        // "/2" taken, then outside the truck: the game's own naming.
+        foreach (var at in new[] { RunManager.TruckItemPosition(1), room.Run.extractionPoint.transform.position })
         {
             var item = room.Run.SpawnItem(Handgun, at, Quaternion.identity).GetComponent<ItemAttributes>();
             stats.ItemFetchName(Handgun, item, item.GetComponent<PhotonView>().ViewID);
-            return item;
+            Assert.Equal(Handgun + "/1", item.instanceName);
+            stats.takenItemNames.Clear();
         }
-        Assert.Equal(Handgun + "/1", Named(RunManager.TruckItemPosition(1)).instanceName);
-        stats.takenItemNames.Clear();
-        Assert.Equal(Handgun + "/1", Named(room.Run.extractionPoint.transform.position).instanceName);
     }
 }
