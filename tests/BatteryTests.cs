@@ -11,8 +11,7 @@ public class BatteryTests
 
     private static RunManager Level()
     {
-        _ = Host.Plugin;
-        var run = RunManager.instance ?? new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         run.ResetProgress();
         run.ChangeLevel(RunManager.LevelType.Level);
         Host.Frames(0.2f);

@@ -17,7 +17,7 @@ public class DropTests
 
     private static RunManager Level()
     {
-        var run = RunManager.instance ?? new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         run.ResetProgress();
         run.ChangeLevel(RunManager.LevelType.Level);
         Host.Frames(0.2f);

@@ -12,8 +12,7 @@ public class HitTests
 
     internal static RunManager Level()
     {
-        _ = Host.Plugin;
-        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         run.ChangeLevel(RunManager.LevelType.Level, charger: false);
         return run;
     }

@@ -26,6 +26,13 @@ internal static class Host
 
     internal static ConfigFile Config => Plugin.Config;
 
+    /// <summary>The game's run, started once, after the plug-in was loaded.</summary>
+    internal static RunManager Run()
+    {
+        _ = Plugin;
+        return RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+    }
+
     /// <summary>Sets a bound entry for the length of a test; disposing restores its value.</summary>
     internal static IDisposable Set<T>(string section, string key, T value)
     {

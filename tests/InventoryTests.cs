@@ -15,8 +15,7 @@ public class InventoryTests
 
     private static RunManager Start()
     {
-        _ = Host.Plugin;
-        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         run.ResetProgress();
         return Load(run, RunManager.LevelType.Level);
     }

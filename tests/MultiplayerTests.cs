@@ -42,7 +42,7 @@ public class MultiplayerTests
 
     internal static RunManager NewRun()
     {
-        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         run.ResetProgress();
         return run;
     }

@@ -11,8 +11,7 @@ public class ShopTests
 
     private static RunManager Shop(bool storefront = true)
     {
-        _ = Host.Plugin;
-        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         run.ResetProgress();
         run.ChangeLevel(RunManager.LevelType.Shop);
         if (!storefront) Object.Destroy(GameObject.Find("Storefront Shelf"));

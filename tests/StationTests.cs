@@ -10,8 +10,7 @@ public class StationTests
 {
     private static Transform Load(RunManager.LevelType type, bool charger = true, bool floor = true)
     {
-        _ = Host.Plugin;
-        var run = RunManager.instance != null ? RunManager.instance : new GameObject("Run").AddComponent<RunManager>();
+        var run = Host.Run();
         // A new save, so no stock stored by an earlier run is laid beside the station.
         StatsManager.instance.SaveFileCreate("station-tests", false);
         run.ChangeLevel(type, charger, floor);

@@ -16,7 +16,6 @@ public class TestWeaponTests
     [Fact]
     public void SoloRunIsGrantedEachEnabledWeaponOnce()
     {
-        _ = Host.Plugin;
         var run = NewRun();
         run.ChangeLevel(Level);
         Assert.Equal((0, 0), (Owned(Handgun), Owned(Sword)));

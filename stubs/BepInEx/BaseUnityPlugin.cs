@@ -40,16 +40,12 @@ public class BepInPlugin : Attribute
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public class BepInDependency : Attribute
 {
-    public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+    public enum DependencyFlags { HardDependency = 1 }
 
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+    // Nothing here loads other plugins, so the dependency is not checked.
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags)
     {
-        this.DependencyGUID = DependencyGUID;
-        this.Flags = Flags;
     }
-
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
 }
 
 public static class Paths

@@ -34,8 +34,6 @@ public class ConfigFile
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
     {
-        if (!TomlConverter.Supports(typeof(T)))
-            throw new ArgumentException($"Type {typeof(T)} is not supported.");
         var definition = new ConfigDefinition(section, key);
         if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
         var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription ?? ConfigDescription.Empty);
@@ -99,7 +97,7 @@ public class ConfigFile
     }
 }
 
-public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+public sealed class ConfigDefinition
 {
     public ConfigDefinition(string section, string key)
     {
@@ -110,8 +108,7 @@ public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
     public string Section { get; }
     public string Key { get; }
 
-    public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
-    public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
+    public override bool Equals(object obj) => obj is ConfigDefinition other && Section == other.Section && Key == other.Key;
     public override int GetHashCode() => (Section, Key).GetHashCode();
     public override string ToString() => Section + "." + Key;
 }
@@ -123,7 +120,7 @@ public class ConfigDescription
     // Tags (e.g. config-manager hints) are accepted and not read by anything here.
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
-        Description = description ?? throw new ArgumentNullException(nameof(description));
+        Description = description;
         AcceptableValues = acceptableValues;
     }
 
@@ -141,8 +138,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
     public AcceptableValueRange(T minValue, T maxValue)
     {
-        if (minValue.CompareTo(maxValue) >= 0)
-            throw new ArgumentException("minValue has to be lower than maxValue");
         MinValue = minValue;
         MaxValue = maxValue;
     }
@@ -238,9 +233,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 // BepInEx's TomlTypeConverter for the types the plug-in binds, invariant culture, floats round-trip.
 internal static class TomlConverter
 {
-    public static bool Supports(Type type) =>
-        type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(string);
-
     public static string ToText(object value) => value switch
     {
         bool b => b ? "true" : "false",

@@ -3,17 +3,7 @@ using System;
 
 namespace BepInEx.Logging;
 
-[Flags]
-public enum LogLevel
-{
-    None = 0,
-    Fatal = 1,
-    Error = 2,
-    Warning = 4,
-    Message = 8,
-    Info = 16,
-    Debug = 32
-}
+public enum LogLevel { Error, Warning, Info }
 
 public static class Logger
 {
@@ -26,14 +16,11 @@ public static class Logger
 
 public class ManualLogSource
 {
-    public ManualLogSource(string sourceName) => SourceName = sourceName;
+    private readonly string sourceName;
 
-    public string SourceName { get; }
+    public ManualLogSource(string sourceName) => this.sourceName = sourceName;
 
-    public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-    public void LogError(object data) => Log(LogLevel.Error, data);
-    public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
-    public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    public void LogError(object data) => Logger.Write(LogLevel.Error, sourceName, data);
+    public void LogWarning(object data) => Logger.Write(LogLevel.Warning, sourceName, data);
+    public void LogInfo(object data) => Logger.Write(LogLevel.Info, sourceName, data);
 }

@@ -18,7 +18,6 @@ public class Enemy : MonoBehaviour
 
 public class EnemyHealth : MonoBehaviour
 {
-    public int health = 100;
     public int healthCurrent = 100;
     public bool dead;
     public bool deadImpulse;

@@ -23,10 +23,7 @@ public partial class RunManager
 {
     public bool levelCharger = true, levelFloor = true;
     // What a test needs to find in the current level (null where the level has none).
-    public GameObject floor;
-    public RoomVolume truckVolume;
     public ChargingStation charger;
-    public TruckSafetySpawnPoint truckSafetySpawn;
     public ExtractionPoint extractionPoint;
     public PlayerAvatar player;
     public ShopKeeper shopKeeper;
@@ -47,13 +44,8 @@ public partial class RunManager
         levelCharger = hasCharger;
         levelFloor = hasFloor;
         SceneManager.LoadScene(type.ToString());
-        floor = null; truckVolume = null; charger = null; truckSafetySpawn = null; extractionPoint = null; shopKeeper = null;
-        if (type == LevelType.Menu) return;
-        if (hasFloor)
-        {
-            floor = new GameObject("Floor");
-            Box(floor, new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), false);
-        }
+        charger = null; extractionPoint = null; shopKeeper = null;
+        if (hasFloor) Box(new GameObject("Floor"), new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f), false);
         new GameObject("World Space UI Value").AddComponent<WorldSpaceUIValue>();
         var items = new List<PunManager.ItemSpawn>();
         if (type == LevelType.Shop) BuildShop(items);
@@ -64,8 +56,7 @@ public partial class RunManager
 
     private void BuildTruck(bool level, bool hasCharger)
     {
-        truckVolume = Room("Truck", Vector3.zero, new Vector3(8f, 3f, 12f));
-        truckVolume.Truck = true;
+        Room("Truck", Vector3.zero, new Vector3(8f, 3f, 12f)).Truck = true;
         if (hasCharger)
         {
             var station = Place("Charging Station", new Vector3(2.5f, 0f, -2f), null);
@@ -74,7 +65,7 @@ public partial class RunManager
             charger = station.AddComponent<ChargingStation>();
         }
         if (level) extractionPoint = Extraction("Extraction Point", new Vector3(0f, 0f, 12f), new Vector3(6f, 3f, 6f), false);
-        truckSafetySpawn = Place("Truck Safety Spawn Point", new Vector3(0f, 0f, -4f), null).AddComponent<TruckSafetySpawnPoint>();
+        Place("Truck Safety Spawn Point", new Vector3(0f, 0f, -4f), null).AddComponent<TruckSafetySpawnPoint>();
     }
 
     private void BuildShop(List<PunManager.ItemSpawn> items)
@@ -125,9 +116,7 @@ public partial class RunManager
         var parent = root.AddComponent<EnemyParent>();
         parent.difficulty = difficulty;
         var body = Place("Enable", Vector3.zero, root.transform);
-        var box = body.AddComponent<BoxCollider>();
-        box.center = new Vector3(0f, 1f, 0f);
-        box.size = new Vector3(1f, 2f, 1f);
+        Box(body, new Vector3(0f, 1f, 0f), new Vector3(1f, 2f, 1f), false);
         var view = body.AddComponent<PhotonView>();
         PhotonNetwork.AllocateViewID(view);
         var enemy = body.AddComponent<Enemy>();
@@ -137,12 +126,12 @@ public partial class RunManager
         enemy.StateStunned = body.AddComponent<EnemyStateStunned>();
         enemyHealth.enemy = enemy;
         enemyHealth.photonView = view;
-        enemyHealth.health = enemyHealth.healthCurrent = health;
+        enemyHealth.healthCurrent = health;
         if (part != null) Place(part.Name, Vector3.zero, body.transform).AddComponent(part);
         return enemy;
     }
 
-    private static GameObject Place(string name, Vector3 position, Transform parent)
+    internal static GameObject Place(string name, Vector3 position, Transform parent)
     {
         var placed = new GameObject(name);
         if (parent != null) placed.transform.SetParent(parent, false);
@@ -150,13 +139,12 @@ public partial class RunManager
         return placed;
     }
 
-    private static BoxCollider Box(GameObject owner, Vector3 center, Vector3 size, bool trigger)
+    private static void Box(GameObject owner, Vector3 center, Vector3 size, bool trigger)
     {
         var box = owner.AddComponent<BoxCollider>();
         box.center = center;
         box.size = size;
         box.isTrigger = trigger;
-        return box;
     }
 
     // A room volume: a trigger box of the given size standing on position, on the RoomVolume layer.

@@ -35,23 +35,15 @@ public class PhysGrabber : MonoBehaviour
     public PhysGrabObject currentlyLookingAtPhysGrabObject;
     public PlayerAvatar playerAvatar;
 
-    private void Update()
-    {
-        if (isLocal) ShowValue();
-    }
+    private void Update() => ShowValue();
 
-    // Shows the price of a shop item held or looked at in the shop, and a valuable's worth.
+    // Shows the price of a shop item held or looked at in the shop.
     public void ShowValue()
     {
         if (!isLocal || WorldSpaceUIValue.instance == null) return;
         var target = grabbed ? grabbedPhysGrabObject : currentlyLookingAtPhysGrabObject;
-        if (target == null) return;
-        if (target.TryGetComponent<ItemAttributes>(out var attributes))
-        {
-            if (attributes.shopItem && SemiFunc.RunIsShop()) WorldSpaceUIValue.instance.Show(target, attributes.value, true, Vector3.zero);
-        }
-        else if (target.TryGetComponent<ValuableObject>(out var valuable))
-            WorldSpaceUIValue.instance.Show(target, valuable.value, false, Vector3.zero);
+        if (target != null && target.TryGetComponent<ItemAttributes>(out var attributes) && attributes.shopItem && SemiFunc.RunIsShop())
+            WorldSpaceUIValue.instance.Show(target, attributes.value, true, Vector3.zero);
     }
 
     // Host API: grab and let go of an object, and look at one (null for nothing).
@@ -62,7 +54,7 @@ public class PhysGrabber : MonoBehaviour
         grabbed = true;
         grabbedPhysGrabObject = target;
         target.grabbedLocal = isLocal;
-        if (!target.playerGrabbing.Contains(this)) target.playerGrabbing.Add(this);
+        target.playerGrabbing.Add(this);
     }
 
     public void Release()

@@ -220,5 +220,4 @@ public class Item : ScriptableObject
 {
     public string itemAssetName;
     public bool physicalItem = true;
-    public GameObject prefab;
 }

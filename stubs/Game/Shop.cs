@@ -40,9 +40,8 @@ public class ShopKeeper : MonoBehaviour
     public Vector2 itemLikeDiscountRange = new(0.1f, 0.3f);
     // Dollars.
     public int itemLikeDiscountMinimumValue = 1000;
-    // The last discount's feedback: the object, where it was shown and the amount taken off (thousands).
+    // The last discount's feedback: the object and the amount taken off (thousands).
     public PhysGrabObject discountFeedbackObject;
-    public Vector3 discountFeedbackPosition;
     public int discountFeedbackAmount;
 
     // Host API: the player shows the shopkeeper an object; one he likes gets discounted.
@@ -72,7 +71,6 @@ public class ShopKeeper : MonoBehaviour
     public void ItemDiscountLogic(PhysGrabObject target, Vector3 position, int amount)
     {
         discountFeedbackObject = target;
-        discountFeedbackPosition = position;
         discountFeedbackAmount = amount;
     }
 }
@@ -83,7 +81,6 @@ public class WorldSpaceUIValue : MonoBehaviour
     public static WorldSpaceUIValue instance;
     public PhysGrabObject shownObject;
     public int shownValue;
-    public bool shownCost;
     private float timer;
 
     private void Awake() => instance = this;
@@ -92,7 +89,6 @@ public class WorldSpaceUIValue : MonoBehaviour
     {
         shownObject = target;
         shownValue = value;
-        shownCost = cost;
         timer = 0.2f;
     }
 

@@ -55,7 +55,6 @@ public class ExtractionPoint : MonoBehaviour
 
     public void ShopSetup()
     {
-        if (ShopManager.instance == null) return;
         ShopManager.instance.extractionPoint = this;
         SemiFunc.ShopUpdateCost();
     }
@@ -110,9 +109,8 @@ public class ExtractionPoint : MonoBehaviour
 
     private bool InRoom(Component thing)
     {
-        var room = roomVolume != null ? roomVolume.GetComponent<RoomVolume>() : null;
         foreach (var hit in Physics.OverlapSphere(thing.transform.position, 0.05f, LayerMask.GetMask("RoomVolume"), QueryTriggerInteraction.Collide))
-            if (room != null && hit.GetComponentInParent<RoomVolume>() == room) return true;
+            if (hit.gameObject == roomVolume) return true;
         return false;
     }
 }

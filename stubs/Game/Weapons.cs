@@ -33,7 +33,7 @@ public class ItemBattery : MonoBehaviour
     public void BatteryStateInitialize()
     {
         batteryLife = Mathf.Clamp(batteryLife, 0f, 100f);
-        batteryLifeInt = batteryBars <= 0 ? 0 : Mathf.Clamp(Mathf.CeilToInt(batteryLife * batteryBars / 100f - 0.01f), 0, batteryBars);
+        batteryLifeInt = Mathf.Clamp(Mathf.CeilToInt(batteryLife * batteryBars / 100f - 0.01f), 0, batteryBars);
     }
 
     public void RemoveFullBar(int bars)
@@ -137,10 +137,9 @@ public class ItemGun : MonoBehaviour
     // Host API: pulls the trigger.
     public void Shoot() => StateShooting(true);
 
-    // The trigger's first frame: a gun with no bar left clicks and its last charge is spent; otherwise it fires.
+    // The trigger's first frame (all the stand-in runs): a gun with no bar left clicks and its last charge is spent; otherwise it fires.
     public void StateShooting(bool start)
     {
-        if (!start) return;
         if (battery != null && battery.batteryLifeInt <= 0)
         {
             battery.batteryLife = 0f;
@@ -266,11 +265,11 @@ internal static class ItemCatalog
         attributes.value = value;
         var battery = root.AddComponent<ItemBattery>();
         battery.batteryBars = bars;
-        Child("Battery Visual", root.transform, Vector3.zero).AddComponent<BatteryVisualLogic>();
+        RunManager.Place("Battery Visual", Vector3.zero, root.transform).AddComponent<BatteryVisualLogic>();
         if (melee)
         {
             root.AddComponent<ItemMelee>();
-            var hurt = Child("Hurt Collider", root.transform, new Vector3(0f, 0f, 0.6f)).AddComponent<HurtCollider>();
+            var hurt = RunManager.Place("Hurt Collider", new Vector3(0f, 0f, 0.6f), root.transform).AddComponent<HurtCollider>();
             hurt.enemyDamage = damage;
             hurt.hitExtents = new Vector3(0.3f, 0.3f, 0.5f);
         }
@@ -283,22 +282,13 @@ internal static class ItemCatalog
             bullet.SetActive(false);
             Object.DontDestroyOnLoad(bullet);
             bullet.AddComponent<ItemGunBullet>();
-            Child("Hurt Collider", bullet.transform, Vector3.zero).AddComponent<HurtCollider>().enemyDamage = damage;
+            RunManager.Place("Hurt Collider", Vector3.zero, bullet.transform).AddComponent<HurtCollider>().enemyDamage = damage;
             gun.bulletPrefab = bullet;
         }
         ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache["Items/" + name] = root;
         var item = ScriptableObject.CreateInstance<Item>();
         item.name = name;
         item.itemAssetName = name;
-        item.prefab = root;
         return item;
-    }
-
-    private static GameObject Child(string name, Transform parent, Vector3 position)
-    {
-        var child = new GameObject(name);
-        child.transform.SetParent(parent, false);
-        child.transform.localPosition = position;
-        return child;
     }
 }

@@ -8,81 +8,47 @@ namespace Photon.Pun;
 
 public static class PhotonNetwork
 {
-    private static bool offlineMode = true;
     private static int lastViewId = 1000;
-
-    // No server exists here: going offline leaves the local room, and leaving it goes back offline.
-    public static bool OfflineMode
-    {
-        get => offlineMode;
-        set
-        {
-            if (value) LeaveRoom();
-            offlineMode = value;
-        }
-    }
 
     public static Room CurrentRoom { get; private set; }
     public static bool InRoom => CurrentRoom != null;
-    public static Player LocalPlayer { get; } = new Player(1, true);
-    public static bool IsMasterClient => OfflineMode || CurrentRoom != null && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
+    // No server exists here: outside the local room the client is offline.
+    public static bool OfflineMode => CurrentRoom == null;
+    public static Player LocalPlayer { get; } = new Player(1);
+    public static bool IsMasterClient => OfflineMode || CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
     public static Player MasterClient => OfflineMode ? LocalPlayer
-        : CurrentRoom != null && CurrentRoom.Players.TryGetValue(CurrentRoom.MasterClientId, out var master) ? master : null;
+        : CurrentRoom.Players.TryGetValue(CurrentRoom.MasterClientId, out var master) ? master : null;
     public static int ServerTimestamp => unchecked((int)(long)(Time.realtimeSinceStartup * 1000.0));
 
-    public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
+    public static DefaultPool PrefabPool { get; } = new DefaultPool();
 
     // Host API: creates and enters a room of this process; its master is the lowest actor number.
     public static void JoinLocalRoom(string roomName, int localActorNumber, params int[] otherActorNumbers)
     {
         LeaveRoom();
-        offlineMode = false;
         var room = new Room(roomName);
         LocalPlayer.ActorNumber = localActorNumber;
         room.Add(LocalPlayer);
-        foreach (var actor in otherActorNumbers) room.AddPlayer(actor);
+        foreach (var actor in otherActorNumbers) room.Add(new Player(actor));
         room.MasterClientId = room.Players.Keys.Min();
         CurrentRoom = room;
     }
 
-    public static bool LeaveRoom(bool becomeInactive = true)
+    public static void LeaveRoom()
     {
-        if (CurrentRoom == null) return false;
         LocalPlayer.room = null;
         LocalPlayer.ActorNumber = 1;
         CurrentRoom = null;
-        offlineMode = true;
-        return true;
     }
 
-    public static bool SetMasterClient(Player masterClientPlayer)
-    {
-        if (CurrentRoom == null || masterClientPlayer == null || !CurrentRoom.Players.ContainsKey(masterClientPlayer.ActorNumber)) return false;
-        CurrentRoom.MasterClientId = masterClientPlayer.ActorNumber;
-        return true;
-    }
+    public static void SetMasterClient(Player masterClientPlayer) => CurrentRoom.MasterClientId = masterClientPlayer.ActorNumber;
 
-    public static bool AllocateViewID(PhotonView view)
-    {
-        view.ViewID = NextViewId();
-        return true;
-    }
+    public static void AllocateViewID(PhotonView view) => view.ViewID = NextViewId();
 
-    public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
-    {
-        if (CurrentRoom == null && !OfflineMode) return Fail("Can not Instantiate before the client joined/created a room.");
-        return NetworkInstantiate(prefabName, position, rotation, data, LocalPlayer);
-    }
-
+    // The clone comes inactive from the pool, gets view IDs and data, is activated, then hears OnPhotonInstantiate.
     public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
     {
         if (!IsMasterClient) return Fail("Failed to InstantiateRoomObject prefab: " + prefabName + ". Client should only call this as MasterClient.");
-        return NetworkInstantiate(prefabName, position, rotation, data, null);
-    }
-
-    // The clone comes inactive from the pool, gets view IDs, data and owner, is activated, then hears OnPhotonInstantiate.
-    private static GameObject NetworkInstantiate(string prefabName, Vector3 position, Quaternion rotation, object[] data, Player owner)
-    {
         var go = PrefabPool.Instantiate(prefabName, position, rotation);
         if (go == null) return Fail("Failed to network-Instantiate: " + prefabName);
         var views = go.GetComponentsInChildren<PhotonView>(true);
@@ -93,26 +59,25 @@ public static class PhotonNetwork
         }
         foreach (var view in views)
         {
-            view.Owner = owner;
             view.InstantiationData = data;
             view.ViewID = NextViewId();
         }
         CurrentRoom?.CachedViewIds.Add(views[0].ViewID);
         go.SetActive(true);
-        var info = new PhotonMessageInfo(LocalPlayer, ServerTimestamp, views[0]);
+        var info = new PhotonMessageInfo(LocalPlayer, views[0]);
         foreach (var callback in go.GetComponents<Component>().OfType<IPunInstantiateMagicCallback>())
             callback.OnPhotonInstantiate(info);
         return go;
     }
 
-    public static void Destroy(PhotonView targetView) => Destroy(targetView != null ? targetView.gameObject : null);
+    public static void Destroy(PhotonView targetView) => Destroy(targetView.gameObject);
 
     public static void Destroy(GameObject targetGo)
     {
-        var view = targetGo != null ? targetGo.GetComponent<PhotonView>() : null;
+        var view = targetGo.GetComponent<PhotonView>();
         if (view == null)
             Fail("Failed to 'network-remove' GameObject because it has no PhotonView.");
-        else if (!view.IsMine && !IsMasterClient)
+        else if (!view.IsMine)
             Fail("Failed to 'network-remove' GameObject: client is neither owner nor MasterClient.");
         else
         {

@@ -1,4 +1,4 @@
-// Stand-in for PUN 2's PhotonView: view IDs registered for Find, ownership, and RPCs run on this process's own components.
+// Stand-in for PUN 2's PhotonView: view IDs registered for Find, the master's control of room objects, and RPCs run on this process's own components.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,37 +22,26 @@ public class PhotonView : MonoBehaviour
         set
         {
             Unregister();
-            viewId = value;
-            if (value != 0) Views[value] = this;
+            Views[viewId = value] = this;
         }
     }
 
-    // Null for room (scene) objects, which the master controls.
-    public Player Owner { get; internal set; }
     public object[] InstantiationData { get; internal set; }
-    public bool IsMine => !PhotonNetwork.InRoom || (Owner == null ? PhotonNetwork.IsMasterClient : Owner.ActorNumber == PhotonNetwork.LocalPlayer.ActorNumber);
+    // Every view here is a room object (InstantiateRoomObject, AllocateViewID), which the master controls.
+    public bool IsMine => PhotonNetwork.IsMasterClient;
 
     public static PhotonView Find(int viewID) => Views.TryGetValue(viewID, out var view) && view != null ? view : null;
-
-    public static PhotonView Get(Component component) => component.GetComponentInParent<PhotonView>();
 
     // Targets that include this client run the method here; others reach no other process.
     public void RPC(string methodName, RpcTarget target, params object[] parameters)
     {
-        if (!PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode)
-        {
-            Console.Error.WriteLine("RPCs can only be sent in rooms: " + methodName);
-            return;
-        }
-        if (target is RpcTarget.Others or RpcTarget.OthersBuffered || target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient) return;
-        ReceiveRpc(methodName, PhotonNetwork.LocalPlayer, parameters);
+        if (target == RpcTarget.All) ReceiveRpc(methodName, PhotonNetwork.LocalPlayer, parameters);
     }
 
     // Host API: delivers an RPC to this client as sent by sender.
     public void ReceiveRpc(string methodName, Player sender, params object[] parameters)
     {
-        parameters ??= Array.Empty<object>();
-        var info = new PhotonMessageInfo(sender, PhotonNetwork.ServerTimestamp, this);
+        var info = new PhotonMessageInfo(sender, this);
         var found = false;
         foreach (var behaviour in GetComponents<MonoBehaviour>())
             foreach (var method in behaviour.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
@@ -78,7 +67,7 @@ public class PhotonView : MonoBehaviour
 
     internal void Unregister()
     {
-        if (viewId != 0 && Views.TryGetValue(viewId, out var view) && view == this) Views.Remove(viewId);
+        if (Views.TryGetValue(viewId, out var view) && view == this) Views.Remove(viewId);
     }
 
     private void OnDestroy() => Unregister();

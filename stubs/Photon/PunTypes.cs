@@ -6,9 +6,9 @@ using UnityEngine;
 
 namespace Photon.Pun;
 
-public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+public enum RpcTarget { All, OthersBuffered }
 
-public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
+public enum ViewSynchronization { Off, UnreliableOnChange }
 
 [AttributeUsage(AttributeTargets.Method)]
 public class PunRPC : Attribute
@@ -25,24 +25,15 @@ public readonly struct PhotonMessageInfo
     public readonly Player Sender;
     public readonly PhotonView photonView;
 
-    public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
+    public PhotonMessageInfo(Player player, PhotonView view)
     {
         Sender = player;
-        SentServerTimestamp = timestamp;
         photonView = view;
     }
-
-    public int SentServerTimestamp { get; }
-}
-
-public interface IPunPrefabPool
-{
-    GameObject Instantiate(string prefabId, Vector3 position, Quaternion rotation);
-    void Destroy(GameObject gameObject);
 }
 
 // PUN's default pool; without Unity's Resources folders here, prefabs are only those put in ResourceCache.
-public class DefaultPool : IPunPrefabPool
+public class DefaultPool
 {
     public readonly Dictionary<string, GameObject> ResourceCache = new Dictionary<string, GameObject>();
 

@@ -9,13 +9,6 @@ public struct Vector2(float x, float y)
 {
     public float x = x, y = y;
     public static Vector2 zero => new(0f, 0f);
-    public static Vector2 one => new(1f, 1f);
-    public float magnitude => MathF.Sqrt(x * x + y * y);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
@@ -25,7 +18,6 @@ public struct Vector3 : IEquatable<Vector3>
     public const float kEpsilon = 1e-5f;
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0f) { }
 
     public float this[int index]
     {
@@ -40,7 +32,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 left => new(-1f, 0f, 0f);
     public static Vector3 right => new(1f, 0f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -52,7 +43,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
     {
         float sqr = Dot(planeNormal, planeNormal);
@@ -98,13 +88,11 @@ public struct Quaternion : IEquatable<Quaternion>
             if (MathF.Abs(sx) < 0.99999f) return Degrees(MathF.Asin(sx), MathF.Atan2(m02, m22), MathF.Atan2(m10, m11));
             return Degrees(MathF.Sign(sx) * MathF.PI * 0.5f, MathF.Atan2(-m20, m00), 0f);
         }
-        set => this = Euler(value);
     }
     static Vector3 Degrees(float x, float y, float z) => new(Wrap(x * Mathf.Rad2Deg), Wrap(y * Mathf.Rad2Deg), Wrap(z * Mathf.Rad2Deg));
     static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; return (a >= 360f ? a - 360f : a) + 0f; }
 
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
@@ -114,12 +102,11 @@ public struct Quaternion : IEquatable<Quaternion>
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(half));
     }
 
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-    public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+    public static Quaternion LookRotation(Vector3 forward)
     {
         var f = forward.normalized;
         if (f == Vector3.zero) return identity;
-        var r = Vector3.Cross(upwards, f);
+        var r = Vector3.Cross(Vector3.up, f);
         if (r.sqrMagnitude < 1e-12f) return FromToRotation(Vector3.forward, f);
         r = r.normalized;
         var u = Vector3.Cross(f, r);
@@ -185,9 +172,8 @@ public struct Matrix4x4
         };
     }
 
-    public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m03, m13, m23);
-    public Vector3 MultiplyVector(Vector3 v) => new(
-        m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
+    public Vector3 MultiplyPoint3x4(Vector3 p) => new(
+        m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
 }
 
 [Serializable]
@@ -196,15 +182,12 @@ public struct Color(float r, float g, float b, float a) : IEquatable<Color>
     public float r = r, g = g, b = b, a = a;
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f);
     public static Color Lerp(Color a, Color b, float t)
     {
         t = Mathf.Clamp01(t);
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static bool operator ==(Color x, Color y) => Math.Abs(x.r - y.r) < 1e-5f && Math.Abs(x.g - y.g) < 1e-5f && Math.Abs(x.b - y.b) < 1e-5f && Math.Abs(x.a - y.a) < 1e-5f;
-    public static bool operator !=(Color x, Color y) => !(x == y);
     public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
     public override bool Equals(object other) => other is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -219,14 +202,11 @@ public struct Rect(float x, float y, float width, float height)
 
 public struct Mathf
 {
-    public const float PI = MathF.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -236,8 +216,6 @@ public struct Mathf
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Floor(float f) => MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
     public static float DeltaAngle(float current, float target)
     {
@@ -248,9 +226,7 @@ public struct Mathf
 
 public static class Random
 {
-    static System.Random s_random = new();
-    public static void InitState(int seed) => s_random = new System.Random(seed);
+    static readonly System.Random s_random = new();
     public static float value => (float)s_random.NextDouble();
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-    public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? s_random.Next(minInclusive, maxExclusive) : minInclusive;
 }

@@ -7,13 +7,12 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-public class MonoBehaviour : Behaviour
+public class MonoBehaviour : Component
 {
     [NonSerialized] internal bool _awoken, _started, _live;
 
     public Coroutine StartCoroutine(IEnumerator routine)
     {
-        if (routine == null) throw new NullReferenceException("routine is null");
         if (!gameObject.activeInHierarchy)
         {
             Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
@@ -22,51 +21,21 @@ public class MonoBehaviour : Behaviour
         return Engine.StartRoutine(this, routine);
     }
     public void StopCoroutine(Coroutine routine) => Engine.StopRoutines(c => c == routine);
-    public void StopCoroutine(IEnumerator routine) => Engine.StopRoutines(c => c.Owner == this && c.Routine == routine);
-    public void StopAllCoroutines() => Engine.StopRoutines(c => c.Owner == this);
 }
 
-public class YieldInstruction { }
-
-public sealed class Coroutine : YieldInstruction
+public sealed class Coroutine
 {
     internal readonly MonoBehaviour Owner;
     internal readonly IEnumerator Routine;
-    internal readonly List<Coroutine> Waiters = new();
     internal bool Done;
     internal int Frame;
     internal double Until;
-    internal Coroutine Child;
     internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Routine = routine; }
 }
 
-public sealed class WaitForSeconds(float seconds) : YieldInstruction
+public sealed class WaitForSeconds(float seconds)
 {
     internal readonly float Seconds = seconds;
-}
-
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
-
-public class WaitForSecondsRealtime(float time) : CustomYieldInstruction
-{
-    double _until = -1;
-    public float waitTime { get; set; } = time;
-    public override bool keepWaiting
-    {
-        get
-        {
-            if (_until < 0) _until = Time.s_real + waitTime;
-            if (Time.s_real < _until) return true;
-            _until = -1;
-            return false;
-        }
-    }
 }
 
 // Host API: the engine's frame loop, advanced by the host or a test.
@@ -75,10 +44,10 @@ public static class Engine
     internal static readonly List<GameObject> Objects = new();
     internal static readonly List<MonoBehaviour> Behaviours = new();
     static readonly List<Coroutine> Routines = new();
-    static readonly List<(Object obj, double at)> Pending = new();
+    static readonly List<GameObject> Pending = new();
     static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
 
-    // One frame: Start, Update, coroutines, LateUpdate, OnGUI (Layout, then Repaint), deferred destroys.
+    // One frame: Start, Update, coroutines, OnGUI (Layout, then Repaint), deferred destroys.
     public static void Step(float deltaTime)
     {
         Time.Advance(deltaTime);
@@ -90,9 +59,8 @@ public static class Engine
                 if (Send(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
             }
         var list = Behaviours.ToArray();
-        Each(list, "Update");
+        foreach (var mb in list) if (mb._live && mb._started) Send(mb, "Update");
         ResumeRoutines();
-        Each(list, "LateUpdate");
         GUI.s_drawn.Clear();
         foreach (var type in new[] { EventType.Layout, EventType.Repaint })
         {
@@ -105,17 +73,12 @@ public static class Engine
         Behaviours.RemoveAll(b => b._destroyed);
     }
 
-    static void Each(MonoBehaviour[] list, string message)
-    {
-        foreach (var mb in list) if (mb._live && mb._started) Send(mb, message);
-    }
-
-    internal static object Send(Object target, string message)
+    static object Send(MonoBehaviour target, string message)
     {
         var type = target.GetType();
         if (!Messages.TryGetValue((type, message), out var method))
         {
-            for (var t = type; t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && method == null; t = t.BaseType)
+            for (var t = type; t != typeof(MonoBehaviour) && method == null; t = t.BaseType)
                 method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             Messages[(type, message)] = method;
         }
@@ -141,20 +104,13 @@ public static class Engine
     internal static void Activate(MonoBehaviour mb)
     {
         if (!mb._awoken) { mb._awoken = true; Send(mb, "Awake"); }
-        if (mb._enabled && !mb._live && !mb._destroyed && mb.gameObject.activeInHierarchy) { mb._live = true; Send(mb, "OnEnable"); }
+        if (!mb._live && !mb._destroyed && mb.gameObject.activeInHierarchy) { mb._live = true; Send(mb, "OnEnable"); }
     }
 
     static void Deactivate(MonoBehaviour mb)
     {
-        if (mb._live) { mb._live = false; Send(mb, "OnDisable"); }
+        mb._live = false;
         StopRoutines(c => c.Owner == mb);
-    }
-
-    internal static void EnabledChanged(MonoBehaviour mb)
-    {
-        if (!mb._awoken || mb._destroyed || !mb.gameObject.activeInHierarchy) return;
-        if (mb._enabled && !mb._live) { mb._live = true; Send(mb, "OnEnable"); }
-        else if (!mb._enabled && mb._live) { mb._live = false; Send(mb, "OnDisable"); }
     }
 
     internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
@@ -170,36 +126,15 @@ public static class Engine
         foreach (var c in Routines) if (match(c)) c.Done = true;
     }
 
-    // Runs the routine to its next yield and records what it waits for.
+    // Runs the routine to its next yield (null: the next frame, or WaitForSeconds) and records what it waits for.
     static void Advance(Coroutine c)
     {
-        while (true)
-        {
-            bool more;
-            try { more = c.Routine.MoveNext(); }
-            catch (Exception e) { Debug.LogException(e); more = false; }
-            if (c.Done) return;
-            if (!more) { Finish(c); return; }
-            c.Frame = Time.frameCount;
-            c.Until = double.NegativeInfinity;
-            c.Child = null;
-            switch (c.Routine.Current)
-            {
-                case WaitForSeconds w: c.Until = Time.s_time + w.Seconds; return;
-                case Coroutine child: if (child.Done) continue; Wait(c, child); return;
-                case IEnumerator nested: var n = StartRoutine(c.Owner, nested); if (n.Done) continue; Wait(c, n); return;
-                default: return;
-            }
-        }
-    }
-
-    static void Wait(Coroutine c, Coroutine child) { c.Child = child; child.Waiters.Add(c); }
-
-    static void Finish(Coroutine c)
-    {
-        c.Done = true;
-        foreach (var w in c.Waiters)
-            if (!w.Done && w.Child == c) { w.Child = null; Advance(w); }
+        bool more;
+        try { more = c.Routine.MoveNext(); }
+        catch (Exception e) { Debug.LogException(e); more = false; }
+        if (!more) { c.Done = true; return; }
+        c.Frame = Time.frameCount;
+        c.Until = c.Routine.Current is WaitForSeconds w ? Time.s_time + w.Seconds : double.NegativeInfinity;
     }
 
     static void ResumeRoutines()
@@ -210,50 +145,29 @@ public static class Engine
             var c = Routines[i];
             if (c.Done) continue;
             if (c.Owner._destroyed || !c.Owner.gameObject.activeInHierarchy) c.Done = true;
-            else if (c.Child == null && c.Frame < Time.frameCount && Time.s_time >= c.Until) Advance(c);
+            else if (c.Frame < Time.frameCount && Time.s_time >= c.Until) Advance(c);
         }
         Routines.RemoveAll(c => c.Done);
     }
 
-    internal static void QueueDestroy(Object obj, float t) => Pending.Add((obj, Time.s_time + t));
+    internal static void QueueDestroy(GameObject go) => Pending.Add(go);
 
     static void DestroyDue()
     {
-        while (true)
+        while (Pending.Count > 0)
         {
-            var due = Pending.FindAll(p => p.at <= Time.s_time);
-            if (due.Count == 0) return;
-            Pending.RemoveAll(p => p.at <= Time.s_time);
-            foreach (var p in due) DestroyNow(p.obj);
+            var due = Pending.ToArray();
+            Pending.Clear();
+            foreach (var go in due) DestroyNow(go);
         }
     }
 
-    internal static void DestroyNow(Object obj)
+    static void DestroyNow(GameObject go)
     {
-        if (obj._destroyed) return;
-        switch (obj)
-        {
-            case GameObject go:
-                if (go.activeInHierarchy) Propagate(go, false);
-                Teardown(go);
-                go.transform._parent?._children.Remove(go.transform);
-                break;
-            case Transform:
-                Debug.LogError("Destroying the transform component is not allowed.");
-                break;
-            case Component c:
-                if (c is MonoBehaviour mb)
-                {
-                    Deactivate(mb);
-                    if (mb._awoken) Send(mb, "OnDestroy");
-                }
-                c._go._components.Remove(c);
-                c._destroyed = true;
-                break;
-            default:
-                obj._destroyed = true;
-                break;
-        }
+        if (go._destroyed) return;
+        if (go.activeInHierarchy) Propagate(go, false);
+        Teardown(go);
+        go.transform._parent?._children.Remove(go.transform);
     }
 
     static void Teardown(GameObject go)
@@ -261,8 +175,7 @@ public static class Engine
         foreach (var c in go._components.ToArray())
             if (c is MonoBehaviour mb)
             {
-                mb._live = false;
-                StopRoutines(r => r.Owner == mb);
+                Deactivate(mb);
                 if (mb._awoken) Send(mb, "OnDestroy");
             }
         foreach (var t in go.transform._children.ToArray()) Teardown(t.gameObject);

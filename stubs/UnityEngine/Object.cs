@@ -1,4 +1,4 @@
-// Stand-in for Unity's object model: Object (instance IDs, "fake null", Destroy, Instantiate, Find), GameObject, Component, Behaviour, ScriptableObject.
+// Stand-in for Unity's object model: Object (instance IDs, "fake null", Destroy, Instantiate, Find), GameObject, Component, ScriptableObject.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine;
 
 public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+public enum PrimitiveType { Cube = 3 }
 
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -33,23 +33,13 @@ public class Object
     public static bool operator !=(Object x, Object y) => !(x == y);
     public static implicit operator bool(Object exists) => !IsNull(exists);
 
-    internal virtual Object CloneAsset()
-    {
-        var copy = (Object)MemberwiseClone();
-        copy._id = ++s_nextId;
-        copy._name = _name + "(Clone)";
-        return copy;
-    }
+    // Only game objects are destroyed here, at the end of the frame.
+    public static void Destroy(GameObject obj) { if (!IsNull(obj)) Engine.QueueDestroy(obj); }
 
-    public static void Destroy(Object obj) => Destroy(obj, 0f);
-    public static void Destroy(Object obj, float t) { if (!IsNull(obj)) Engine.QueueDestroy(obj, t); }
-    public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Engine.DestroyNow(obj); }
-
-    public static void DontDestroyOnLoad(Object target)
+    public static void DontDestroyOnLoad(GameObject go)
     {
-        var go = target is Component c ? c.gameObject : target as GameObject;
         if (IsNull(go)) return;
-        if (go.transform.parent is not null) Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+        if (go.transform._parent is not null) Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
         else SceneManager.MoveToDontDestroyOnLoad(go);
     }
 
@@ -61,11 +51,7 @@ public class Object
         return found.Count > 0 ? (T)found[0] : null;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, true, null, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, position, rotation);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
+    public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, position, rotation);
 }
 
 public sealed class GameObject : Object
@@ -73,10 +59,9 @@ public sealed class GameObject : Object
     internal readonly List<Component> _components = new();
     internal bool _activeSelf = true;
     internal Scene _scene;
-    static Mesh[] s_primitiveMeshes = new Mesh[6];
+    static Mesh s_cubeMesh;
     static Material s_defaultMaterial;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         _name = name;
@@ -87,13 +72,11 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; }
-    public GameObject gameObject => this;
     public Scene scene => _scene;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public bool activeSelf => _activeSelf;
     public bool activeInHierarchy => _activeSelf && (transform._parent is null || transform._parent.gameObject.activeInHierarchy);
-    public bool CompareTag(string tag) => this.tag == tag;
 
     public void SetActive(bool value)
     {
@@ -153,20 +136,17 @@ public sealed class GameObject : Object
     public Component GetComponent(Type type) => First(type, true, false, false);
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-    public bool TryGetComponent(Type type, out Component component) => (component = GetComponent(type)) != null;
-    public Component[] GetComponents(Type type) => All<Component>(true, false, false).Where(type);
     public T[] GetComponents<T>() => All<T>(true, false, false);
     public Component GetComponentInChildren(Type type, bool includeInactive = false) => First(type, includeInactive, true, false);
     public T GetComponentInChildren<T>(bool includeInactive = false) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { var l = new List<Component>(); Collect(type, includeInactive, true, false, l, false); return l.ToArray(); }
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => All<T>(includeInactive, true, false);
-    public Component GetComponentInParent(Type type, bool includeInactive = false) => First(type, includeInactive, false, true);
-    public T GetComponentInParent<T>(bool includeInactive = false) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
+    public Component GetComponentInParent(Type type) => First(type, false, false, true);
+    public T GetComponentInParent<T>(bool includeInactive = false) => (T)(object)First(typeof(T), includeInactive, false, true);
 
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
         var go = new GameObject(type.ToString());
-        go.AddComponent<MeshFilter>().sharedMesh = s_primitiveMeshes[(int)type] ??= new Mesh { name = type.ToString() };
+        go.AddComponent<MeshFilter>().sharedMesh = s_cubeMesh ??= new Mesh { name = type.ToString() };
         go.AddComponent<MeshRenderer>().sharedMaterial = s_defaultMaterial ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
         go.AddComponent<BoxCollider>(); // only box colliders exist here: every primitive gets the unit box
         return go;
@@ -175,78 +155,44 @@ public sealed class GameObject : Object
     public static GameObject Find(string name) => Engine.Objects.Find(g => g.activeInHierarchy && g.name == name);
 }
 
-internal static class ComponentArrays
-{
-    internal static Component[] Where(this Component[] all, Type type) => Array.FindAll(all, type.IsInstanceOfType);
-}
-
 public class Component : Object
 {
     internal GameObject _go;
     public GameObject gameObject => _go;
     public Transform transform => _go.transform;
-    public string tag { get => _go.tag; set => _go.tag = value; }
     internal override string Name { get => _go?.name; set => _go.name = value; }
-    public bool CompareTag(string tag) => _go.CompareTag(tag);
 
     public Component GetComponent(Type type) => _go.GetComponent(type);
     public T GetComponent<T>() => _go.GetComponent<T>();
     public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
-    public bool TryGetComponent(Type type, out Component component) => _go.TryGetComponent(type, out component);
-    public Component[] GetComponents(Type type) => _go.GetComponents(type);
     public T[] GetComponents<T>() => _go.GetComponents<T>();
     public Component GetComponentInChildren(Type t, bool includeInactive = false) => _go.GetComponentInChildren(t, includeInactive);
     public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
-    public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => _go.GetComponentsInChildren(t, includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
-    public Component GetComponentInParent(Type t, bool includeInactive = false) => _go.GetComponentInParent(t, includeInactive);
+    public Component GetComponentInParent(Type t) => _go.GetComponentInParent(t);
     public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
 }
 
-public class Behaviour : Component
-{
-    internal bool _enabled = true;
-    public bool enabled
-    {
-        get => _enabled;
-        set { if (_enabled == value) return; _enabled = value; if (this is MonoBehaviour mb) Engine.EnabledChanged(mb); }
-    }
-    public bool isActiveAndEnabled => _enabled && _go.activeInHierarchy;
-}
-
+// No scriptable object here has Awake or OnEnable, so none is sent.
 public class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-    public static ScriptableObject CreateInstance(Type type)
-    {
-        var so = (ScriptableObject)Activator.CreateInstance(type, true);
-        Engine.Send(so, "Awake");
-        Engine.Send(so, "OnEnable");
-        return so;
-    }
+    public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
 }
 
 // Object.Instantiate: clones a hierarchy and copies the fields Unity serializes, remapping references inside it.
 internal static class Cloner
 {
-    internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
+    internal static GameObject Clone(GameObject source, Vector3 position, Quaternion rotation)
     {
-        if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-        if (original is not GameObject && original is not Component) return original.CloneAsset();
-        var source = original as GameObject ?? ((Component)original).gameObject;
+        if (!source) throw new ArgumentException("The Object you want to instantiate is null.");
         var map = new Dictionary<Object, Object>();
         var root = CopyTree(source, map);
         foreach (var pair in map)
             if (pair.Key is Component from && from is not Transform) CopyFields(from, pair.Value, map, 0);
         root._name = source._name + "(Clone)";
-        root._activeSelf = false;
-        Transform rt = root.transform, st = source.transform;
-        if (parent is not null) rt.SetParent(parent, false);
-        if (position.HasValue) rt.SetPositionAndRotation(position.Value, rotation.Value);
-        else if (parent is null || worldStays) rt.SetPositionAndRotation(st.position, st.rotation);
-        root._activeSelf = source._activeSelf;
+        root.transform.SetPositionAndRotation(position, rotation);
         if (root.activeInHierarchy) Engine.Propagate(root, true);
-        return original is GameObject ? root : map[original];
+        return root;
     }
 
     static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)

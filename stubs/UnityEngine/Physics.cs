@@ -4,23 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+public enum QueryTriggerInteraction { Ignore = 1, Collide = 2 }
 
-[Serializable]
 public struct LayerMask
 {
-    static readonly string[] s_names = new string[32];
-    static LayerMask()
-    {
-        s_names[0] = "Default"; s_names[1] = "TransparentFX"; s_names[2] = "Ignore Raycast"; s_names[4] = "Water"; s_names[5] = "UI";
-        s_names[16] = "PhysGrabObject"; s_names[19] = "RoomVolume";
-    }
-    int m_Mask;
-    public int value { get => m_Mask; set => m_Mask = value; }
-    public static implicit operator int(LayerMask mask) => mask.m_Mask;
-    public static implicit operator LayerMask(int intVal) => new() { m_Mask = intVal };
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
-    public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_names, layerName);
+    public static int NameToLayer(string layerName) => layerName switch { "Default" => 0, "PhysGrabObject" => 16, "RoomVolume" => 19, _ => -1 };
     public static int GetMask(params string[] layerNames)
     {
         int mask = 0;
@@ -31,13 +19,10 @@ public struct LayerMask
 
 public struct RaycastHit
 {
-    internal Collider m_Collider;
     public Vector3 point { get; set; }
     public Vector3 normal { get; set; }
     public float distance { get; set; }
-    public Collider collider => m_Collider;
-    public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-    public Transform transform => rigidbody != null ? rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
+    public Collider collider { get; internal set; }
 }
 
 public class Collider : Component
@@ -64,21 +49,13 @@ public class BoxCollider : Collider
 
 public class Rigidbody : Component
 {
-    public bool isKinematic { get; set; }
-    public Vector3 linearVelocity { get; set; }
-    public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-    public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 }
 
 public class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-    public static bool queriesHitTriggers { get; set; } = true;
-
     static List<BoxCollider> Candidates(int layerMask, QueryTriggerInteraction q)
     {
-        bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+        bool triggers = q == QueryTriggerInteraction.Collide;
         var list = new List<BoxCollider>();
         foreach (var go in Engine.Objects)
             if ((layerMask & (1 << go.layer)) != 0 && go.activeInHierarchy)
@@ -87,12 +64,8 @@ public class Physics
         return list;
     }
 
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+        QueryTriggerInteraction queryTriggerInteraction)
     {
         hitInfo = default;
         bool found = false;
@@ -101,8 +74,8 @@ public class Physics
         return found;
     }
 
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
+        QueryTriggerInteraction queryTriggerInteraction)
     {
         var hits = new List<RaycastHit>();
         var dir = direction.normalized;
@@ -125,23 +98,21 @@ public class Physics
             if (axis < 0 || tmin > tmax || tmin < 0f || tmin > maxDistance) continue;
             var n = Vector3.zero;
             n[axis] = d[axis] > 0f ? -1f : 1f;
-            hits.Add(new RaycastHit { m_Collider = box, point = origin + dir * tmin, normal = r * n, distance = tmin });
+            hits.Add(new RaycastHit { collider = box, point = origin + dir * tmin, normal = r * n, distance = tmin });
         }
         return hits.ToArray();
     }
 
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask,
+        QueryTriggerInteraction queryTriggerInteraction)
         => Candidates(layerMask, queryTriggerInteraction).FindAll(b => BoxOverlaps(b, center, orientation, halfExtents)).ToArray();
 
-    public static bool CheckBox(Vector3 center, Vector3 halfExtents) => CheckBox(center, halfExtents, Quaternion.identity);
-    public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask,
+        QueryTriggerInteraction queryTriggerInteraction)
         => Candidates(layermask, queryTriggerInteraction).Exists(b => BoxOverlaps(b, center, orientation, halfExtents));
 
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask,
+        QueryTriggerInteraction queryTriggerInteraction)
         => Candidates(layerMask, queryTriggerInteraction).FindAll(b => SphereOverlaps(b, position, radius)).ToArray();
 
     static bool SphereOverlaps(BoxCollider box, Vector3 p, float radius)

@@ -1,10 +1,9 @@
 // Stand-in for Unity's Transform: a parent chain with local position, rotation and scale, and the world values derived from it.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Vector3 _localPosition;
     internal Quaternion _localRotation = Quaternion.identity;
@@ -17,7 +16,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
     public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
     public Vector3 localScale { get => _localScale; set => _localScale = value; }
-    public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -29,17 +27,12 @@ public class Transform : Component, IEnumerable
         get => _parent is null ? _localRotation : _parent.rotation * _localRotation;
         set => _localRotation = (_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value).normalized;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
+    public Vector3 forward => rotation * Vector3.forward;
 
-    public Transform parent { get => _parent; set => SetParent(value); }
-    public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
-    public int childCount => _children.Count;
-    public Transform GetChild(int index) => _children[index];
-    public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
     public bool IsChildOf(Transform parent) { for (var t = this; t is not null; t = t._parent) if (t == parent) return true; return false; }
 
     public Transform Find(string n)
@@ -53,7 +46,6 @@ public class Transform : Component, IEnumerable
         return t;
     }
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p is not null && p.IsChildOf(this)) { Debug.LogError("A transform can't be parented to itself or its child."); return; }
@@ -85,7 +77,6 @@ public class Transform : Component, IEnumerable
     }
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { _localPosition = localPosition; this.localRotation = localRotation; }
 
     public Vector3 TransformPoint(Vector3 position)
     {
@@ -97,6 +88,4 @@ public class Transform : Component, IEnumerable
         var p = Quaternion.Inverse(_localRotation) * ((_parent is null ? position : _parent.InverseTransformPoint(position)) - _localPosition);
         return new Vector3(Div(p.x, _localScale.x), Div(p.y, _localScale.y), Div(p.z, _localScale.z));
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 }
