@@ -58,6 +58,19 @@ public class StationTests
             Assert.Equal(materials.OrderBy(t => t), found.Select(m => m.Type).OrderBy(t => t));
             Assert.Equal(cubes, Cubes());
             Assert.All(found, m => Assert.True(Vector3.Distance(m.transform.position, station.position) < 2f));
+            // The same box query the station makes: the supplies lie beside the basin, not in it.
+            var intake = station.GetComponents<BoxCollider>().Single(c => c.isTrigger);
+            var inBasin = Physics.OverlapBox(station.TransformPoint(intake.center), intake.size * 0.5f, station.rotation,
+                LayerMask.GetMask("PhysGrabObject"), QueryTriggerInteraction.Ignore);
+            Assert.DoesNotContain(inBasin, hit => hit.attachedRigidbody != null &&
+                (hit.attachedRigidbody.GetComponent<UpgradeMaterialDrop>() != null || hit.attachedRigidbody.GetComponent<SlotMaterial>() != null));
+            // One supply material and one supply cube, with a weapon let go beside them, make a slot.
+            found.First(m => m.Type == materials[0]).transform.position = Basin(station);
+            Object.FindObjectsByType<SlotMaterial>(FindObjectsSortMode.None)[0].transform.position = Basin(station);
+            var gun = RunManager.instance.SpawnItem("Item Gun Handgun", Basin(station), station.rotation);
+            Host.Frames(0.3f);
+            Assert.Equal(1, gun.GetComponent<WeaponSlots>()?.State.SlotCount ?? 0);
+            Assert.Equal(materials[0], gun.GetComponent<WeaponSlots>().State.GetSlot(0).Type);
         }
         Check(2, UpgradeType.Damage, UpgradeType.Damage);
         using (Host.Set("Station", "TestBatteryMaterials", true))

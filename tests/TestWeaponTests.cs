@@ -50,11 +50,19 @@ public class TestWeaponTests
         using var sword = Station("SpawnTestSword");
         using var room = new Room(1, 2);
         // Item setup runs before the session has seen the room.
-        room.Load(Level, ready: false);
+        var station = room.Load(Level, ready: false);
         Assert.Equal((1, 1, 1, 1), (Owned(Handgun), Owned(Sword), Held(Handgun).Length, Held(Sword).Length));
         // 1.35 ahead of the station (0.58, 0.04, 1.38), 0.35 up, 0.38 to each side.
         Assert.True(Vector3.Distance(new Vector3(0.758f, 0.39f, 0.366f), Held(Handgun)[0].transform.position) < 0.01f);
         Assert.True(Vector3.Distance(new Vector3(0.405f, 0.39f, -0.307f), Held(Sword)[0].transform.position) < 0.01f);
+        // The late handgun is named as an owned one, so its upgrade comes back at the next level.
+        Held(Handgun)[0].transform.position = Basin(station);
+        Spawn("Damage", Basin(station));
+        Spawn("Slot", Basin(station));
+        Host.Frames(0.5f);
+        Assert.Equal(1, Slots(Held(Handgun)[0]));
+        room.Load(Level);
+        Assert.Equal((Handgun + "/1", 1), (Held(Handgun).Single().instanceName, Slots(Held(Handgun).Single())));
     }
 
     [Fact]

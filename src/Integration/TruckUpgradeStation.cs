@@ -183,7 +183,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
         behaviour.BuildBasin();
         var forward = station.transform.forward;
         // The toolbox front is turned toward the anchor, and forward is flipped to match for the
-        // stock placement below.
+        // test supplies and stock placement below.
         var facesAnchor = Vector3.Dot(anchor.position - position, forward) >= 0f;
         if (!facesAnchor) forward = -forward;
         behaviour.BuildToolboxDetails(facesAnchor);
@@ -209,7 +209,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
         var batteryMaterials = _testBatteryMaterials?.Invoke() == true;
         if (_spawnTestSlot?.Invoke() == true)
         {
-            var testCenter = position + weaponForward * 0.6f;
+            var testCenter = position + forward * 0.6f;
             var testSide = station.transform.right * 0.32f;
             var testHeight = Vector3.up * 0.24f;
             if (elementMaterials || batteryMaterials)
@@ -224,12 +224,12 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
                     // station's right. Each gets a cube 0.3 further forward.
                     var spawn = testCenter + testSide * (slot - 1.5f) + testHeight;
                     UpgradeMaterialDrop.SpawnMaterial(slot < 2 ? primary : secondary, spawn);
-                    UpgradeMaterialDrop.SpawnSlotMaterial(spawn + weaponForward * 0.3f);
+                    UpgradeMaterialDrop.SpawnSlotMaterial(spawn + forward * 0.3f);
                 }
                 _log?.LogInfo($"Truck upgrade station spawned two {primary}, two {secondary} and four slot materials for testing.");
                 if (elementMaterials)
                 {
-                    var statusSpawn = testCenter + weaponForward * 0.62f + testHeight;
+                    var statusSpawn = testCenter + forward * 0.62f + testHeight;
                     UpgradeMaterialDrop.SpawnMaterial(WeaponUpgradeStation.Upgrades.UpgradeType.LifeSteal, statusSpawn - testSide * 1.5f);
                     UpgradeMaterialDrop.SpawnMaterial(WeaponUpgradeStation.Upgrades.UpgradeType.LifeSteal, statusSpawn - testSide * 0.5f);
                     UpgradeMaterialDrop.SpawnSlotMaterial(statusSpawn + testSide * 0.5f);

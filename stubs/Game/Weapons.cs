@@ -11,6 +11,14 @@ public class ItemAttributes : MonoBehaviour
     public bool shopItem;
     // Price in thousands.
     public int value;
+
+    // An item that starts without a name, outside the shop's stock, takes the first free owned name
+    // of its kind on the master or in solo play, as the level's items are named.
+    private void Start()
+    {
+        if (string.IsNullOrEmpty(instanceName) && !shopItem && SemiFunc.IsMasterClientOrSingleplayer())
+            StatsManager.instance.ItemFetchName(itemAssetName, this, GetComponent<PhotonView>().ViewID);
+    }
 }
 
 public class ItemBattery : MonoBehaviour
