@@ -69,7 +69,7 @@ public class StationTests
             Object.FindObjectsByType<SlotMaterial>(FindObjectsSortMode.None)[0].transform.position = Basin(station);
             var gun = RunManager.instance.SpawnItem("Item Gun Handgun", Basin(station), station.rotation);
             Host.Frames(0.3f);
-            Assert.Equal(1, gun.GetComponent<WeaponSlots>()?.State.SlotCount ?? 0);
+            Assert.Equal(1, MultiplayerTests.Slots(gun.transform));
             Assert.Equal(materials[0], gun.GetComponent<WeaponSlots>().State.GetSlot(0).Type);
         }
         Check(2, UpgradeType.Damage, UpgradeType.Damage);
