@@ -94,6 +94,15 @@ public class HitTests
         Assert.Equal(965, health.healthCurrent);
         Host.Frames(4f);
         Assert.Equal(970 - 15, health.healthCurrent);
+        // Hits less than a second apart keep the burn ticking each second.
+        var gun = Weapon(Handgun, new Vector3(0.3f, 1f, 0f), (UpgradeType.Fire, 1));
+        Shoot(gun);
+        Host.Frames(0.8f);
+        Shoot(gun);
+        Host.Frames(0.8f);
+        Shoot(gun);
+        Host.Frames(0.5f);
+        Assert.Equal(955 - 90 - 10, health.healthCurrent);
     }
 
     [Fact]

@@ -106,6 +106,11 @@ public class MultiplayerTests
         Assert.Equal(5, stock.Length);
         Networked([Assert.Single(All<ShopSlotDisplay>()), .. stock]);
         Assert.All(stock, cube => Assert.Equal(cube.PriceThousands, cube.GetComponent<PhotonView>().InstantiationData[3]));
+        // Cubes bought at the checkout leave the total and the receipt at once.
+        SemiFunc.StatSetRunCurrency(1000);
+        stock[0].transform.position = stock[1].transform.position = Vector3.up * 0.5f;
+        room.Run.extractionPoint.Extract();
+        Assert.Equal((0, 0), (ShopManager.instance.totalCost, ShopManager.instance.receiptTotal));
     }
 
     [Fact]

@@ -31,10 +31,11 @@ public class SettingsTests
     [Fact]
     public void DropWeightsRoundAndOldEntriesMove()
     {
-        var (config, settings, _) = Load("[Drop Weights]\nDamage = 7\nBatteryCapacity = 2.345\nElectric = 2\n\n" +
+        var (config, settings, _) = Load("[Drop Weights]\nDamage = 7\nBatteryCapacity = 2.345\nBatteryConsumptionImmunity = 1.005\nElectric = 2\n\n" +
             "[Effect.Fire]\nDropWeight = 3\n\n[Effect.Electric]\nDropWeight = 4\n");
         Assert.Equal(5, settings.GetDropWeight(UpgradeType.Damage));
         Assert.Equal(2.35f, settings.GetDropWeight(UpgradeType.BatteryCapacity));
+        Assert.Equal(1.01f, settings.GetDropWeight(UpgradeType.BatteryConsumptionImmunity));
         Assert.Equal(3, settings.GetDropWeight(UpgradeType.Fire));
         // Electric's shared weight was already changed from 1, so its old entry is dropped unread.
         Assert.Equal(2, settings.GetDropWeight(UpgradeType.Electric));

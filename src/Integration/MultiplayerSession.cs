@@ -158,13 +158,11 @@ namespace WeaponUpgradeStation.Integration
             PhotonView view = component.GetComponent<PhotonView>();
             // Destroy is deferred to the end of the frame, so the object is deactivated first to
             // vanish at once.
+            component.gameObject.SetActive(false);
             if (InRoom && view != null && view.ViewID > 0 && PhotonNetwork.IsMasterClient)
                 PhotonNetwork.Destroy(view);
             else
-            {
-                component.gameObject.SetActive(false);
                 UnityEngine.Object.Destroy(component.gameObject);
-            }
         }
 
         /// <summary>Announces authoritative slots for an already-registered weapon.</summary>

@@ -17,6 +17,7 @@ internal static class WeaponElementEffects
     private sealed class EnemyState
     {
         internal float LastStun = float.NegativeInfinity;
+        internal float NextBurnTick = float.NegativeInfinity;
         internal Coroutine Burn;
     }
     private static readonly ConditionalWeakTable<Component, EnemyState> States = new();
@@ -53,22 +54,27 @@ internal static class WeaponElementEffects
             _stun.Invoke(stunState, new object[] { stun });
             if (_logElements()) _log.LogInfo($"Electric stun ({weaponKind}): {stun:0.##} seconds.");
         }
-        // One tick per full second of the burn; a new burn replaces the running one.
+        // One tick per full second of the burn; a new burn replaces the running one on its tick clock.
         int ticks = (int)Math.Min(int.MaxValue, Math.Floor(Plugin.Settings.FireDuration));
         if (fire <= 0 || ticks <= 0) return;
         if (state.Burn != null) behaviour.StopCoroutine(state.Burn);
-        state.Burn = behaviour.StartCoroutine(Burn(enemy, fire, ticks, weaponKind));
+        state.Burn = behaviour.StartCoroutine(Burn(enemy, state, fire, ticks, weaponKind));
     }
 
-    private static IEnumerator Burn(Component enemy, int damage, int ticks, string weaponKind)
+    private static IEnumerator Burn(Component enemy, EnemyState state, int damage, int ticks, string weaponKind)
     {
+        // A burn that replaces a running one keeps that burn's next tick, so hits less than a second
+        // apart still burn each second.
+        if (float.IsNegativeInfinity(state.NextBurnTick)) state.NextBurnTick = Time.time + 1f;
         for (int tick = 0; tick < ticks; tick++)
         {
-            yield return new WaitForSeconds(1f);
+            yield return new WaitForSeconds(state.NextBurnTick - Time.time);
+            state.NextBurnTick = Time.time + 1f;
             // The burn stops once the enemy is gone or dead.
             if (enemy == null || _health.GetValue(enemy) is not Component health || health == null || _dead.GetValue(health) is true) yield break;
             _hurt.Invoke(health, new object[] { damage, Vector3.zero });
             if (_logElements()) _log.LogInfo($"Fire burn ({weaponKind}): {damage} damage.");
         }
+        state.NextBurnTick = float.NegativeInfinity;
     }
 }

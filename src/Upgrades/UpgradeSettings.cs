@@ -197,7 +197,7 @@ internal sealed class UpgradeSettings
             // The decimal round trip avoids binary midpoint errors: 2.345 becomes 2.35, 7 becomes
             // 5 and NaN becomes 0.
             var rounded = (float)System.Math.Round(
-                (decimal)System.Math.Min(5, NonNegative(_dropWeight.Value)), 2,
+                (decimal)(float)System.Math.Min(5, NonNegative(_dropWeight.Value)), 2,
                 MidpointRounding.AwayFromZero);
             if (!_dropWeight.Value.Equals(rounded)) _dropWeight.Value = rounded;
         }
