@@ -70,13 +70,13 @@ namespace WeaponUpgradeStation.Integration
         {
             try
             {
-                Type barrel = AccessTools.TypeByName("ItemGun"), bullet = AccessTools.TypeByName("ItemGunBullet");
+                Type gun = AccessTools.TypeByName("ItemGun"), bullet = AccessTools.TypeByName("ItemGunBullet");
                 _melee = AccessTools.TypeByName("ItemMelee"); _hurtCollider = AccessTools.TypeByName("HurtCollider");
-                Type enemy = AccessTools.TypeByName("Enemy"), paramaters = AccessTools.TypeByName("Photon.Pun.PhotonMessageInfo"), semi = AccessTools.TypeByName("SemiFunc");
+                Type enemy = AccessTools.TypeByName("Enemy"), photonMessage = AccessTools.TypeByName("Photon.Pun.PhotonMessageInfo"), semi = AccessTools.TypeByName("SemiFunc");
                 _itemAttributes = AccessTools.TypeByName("ItemAttributes");
                 _itemAssetName = AccessTools.Field(_itemAttributes, "itemAssetName");
-                _pelletCount = AccessTools.Field(barrel, "numberOfBullets");
-                MethodInfo shoot = AccessTools.Method(barrel, "ShootRPC", new Type[] { paramaters }), shot = AccessTools.Method(barrel, "ShootBulletRPC", new Type[] { typeof(Vector3), typeof(bool), typeof(int), typeof(bool), paramaters });
+                _pelletCount = AccessTools.Field(gun, "numberOfBullets");
+                MethodInfo shoot = AccessTools.Method(gun, "ShootRPC", new Type[] { photonMessage }), shot = AccessTools.Method(gun, "ShootBulletRPC", new Type[] { typeof(Vector3), typeof(bool), typeof(int), typeof(bool), photonMessage });
                 MethodInfo activation = AccessTools.Method(bullet, "ActivateAll", Type.EmptyTypes), hurt = AccessTools.Method(_hurtCollider, "EnemyHurt", new[] { enemy });
                 _enemyDamage = AccessTools.Field(_hurtCollider, "enemyDamage");
                 _meleeCollider = AccessTools.Field(_melee, "hurtCollider");
