@@ -43,7 +43,7 @@ namespace WeaponUpgradeStation.Integration
                 var semi = AccessTools.TypeByName("SemiFunc");
                 var itemManager = AccessTools.TypeByName("ItemManager");
                 var punManager = AccessTools.TypeByName("PunManager");
-                var itemKind = AccessTools.TypeByName("ItemAttributes");
+                var attributes = AccessTools.TypeByName("ItemAttributes");
                 var spawn = AccessTools.Inner(punManager, "ItemSpawn");
                 _roomVolume = AccessTools.TypeByName("RoomVolume");
                 _statsInstance = AccessTools.Field(stats, "instance");
@@ -56,9 +56,9 @@ namespace WeaponUpgradeStation.Integration
                 _punInstance = AccessTools.Field(punManager, "instance");
                 _isTruckRoom = AccessTools.Field(_roomVolume, "Truck");
                 _setItemName = AccessTools.Method(punManager, "SetItemName",
-                    new[] { typeof(string), itemKind, typeof(int) });
+                    new[] { typeof(string), attributes, typeof(int) });
                 var fetchName = AccessTools.Method(stats, "ItemFetchName",
-                    new[] { typeof(string), itemKind, typeof(int) });
+                    new[] { typeof(string), attributes, typeof(int) });
                 var setup = AccessTools.Method(itemManager, "ItemsInitialize",
                     new[] { typeof(System.Collections.Generic.List<>).MakeGenericType(spawn) });
                 // These core members are checked before anything is patched, so a mismatch leaves
