@@ -61,7 +61,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
         try
         {
             var safety = AccessTools.TypeByName("TruckSafetySpawnPoint");
-            var method = AccessTools.DeclaredMethod(safety, "Awake");
+            var awake = AccessTools.DeclaredMethod(safety, "Awake");
             _truckAnchor = AccessTools.Field(safety, "instance");
             var semiFunc = AccessTools.TypeByName("SemiFunc");
             _runIsLevel = (System.Func<bool>)AccessTools
@@ -79,7 +79,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
             _chargerCylinder = AccessTools.Field(charger, "crystalCylinder");
             // Any mismatch throws to the catch, so no patch is applied with partial reflection
             // results.
-            if (method is null || method.IsStatic || method.ReturnType != typeof(void) ||
+            if (awake is null || awake.IsStatic || awake.ReturnType != typeof(void) ||
                 _roomVolume is null || !typeof(Component).IsAssignableFrom(_roomVolume) ||
                 _truckFlag?.FieldType != typeof(bool) ||
                 _chargerInstance?.IsStatic != true || _chargerInstance.FieldType != charger ||
@@ -96,7 +96,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
             _grabbedLocal = AccessTools.Field(_grabbable, "grabbedLocal");
             _playersGrabbing = AccessTools.Field(_grabbable, "playerGrabbing");
 
-            harmony.Patch(method, postfix: new HarmonyMethod(typeof(TruckUpgradeStation),
+            harmony.Patch(awake, postfix: new HarmonyMethod(typeof(TruckUpgradeStation),
                 nameof(AfterTruckAwake)));
             // The charger hook is optional and added only when its shape checks out, including the
             // anchor field read by AfterChargerStart.
@@ -250,7 +250,7 @@ internal sealed class TruckUpgradeStation : MonoBehaviour
             }
         }
         // Stock sits 0.94 along the flipped forward, on the side facing the anchor.
-        RunUpgradeInventory.PlaceStock(position + forward * 0.94000006f, station.transform.right, forward);
+        RunUpgradeInventory.PlaceStock(position + forward * 0.94f, station.transform.right, forward);
     }
 
     private static bool TryGetChargerPlacement(out Vector3 position, out Quaternion rotation)
